@@ -24,7 +24,7 @@ namespace ImportLicence.My
       {
         [DebuggerHidden] get
         {
-          if ((object) MyProject.ThreadSafeObjectProvider<T>.m_ThreadStaticValue == null)
+          if (MyProject.ThreadSafeObjectProvider<T>.m_ThreadStaticValue == null)
             MyProject.ThreadSafeObjectProvider<T>.m_ThreadStaticValue = Activator.CreateInstance<T>();
           return MyProject.ThreadSafeObjectProvider<T>.m_ThreadStaticValue;
         }
